@@ -108,20 +108,20 @@ namespace check_DiskQueueLength
 
                 try
                 {
-                    PerformanceCounter process;
+                    PerformanceCounter counter;
 
                     if (PhysicalDisk)
                     {
-                        process = new PerformanceCounter("PhysicalDisk", "Avg. Disk Queue Length", DiskUnit);
+                        counter = new PerformanceCounter("PhysicalDisk", "Avg. Disk Queue Length", DiskUnit);
                     }
                     else
                     {
-                        process = new PerformanceCounter("LogicalDisk", "Avg. Disk Queue Length", DiskUnit);
+                        counter = new PerformanceCounter("LogicalDisk", "Avg. Disk Queue Length", DiskUnit);
                     }
 
                     for (Remaining = 0; Remaining < 10; Remaining++)
                     {
-                        AVGDiskQueueLengthTotal += process.NextValue();
+                        AVGDiskQueueLengthTotal += counter.NextValue();
                         Thread.Sleep(1000);
                     }
 
