@@ -24,7 +24,7 @@ namespace check_DiskQueueLength
             float Critical = 0;
             float AVGDiskQueueLength = 0;
             float AVGDiskQueueLengthTotal = 0;
-            int Remaining = 0;
+            int Samples = 0;
             bool isAtLeastOne_ArgumentU = false;
             bool isAtLeastOne_ArgumentW = false;
             bool isAtLeastOne_ArgumentC = false;
@@ -119,13 +119,13 @@ namespace check_DiskQueueLength
                         counter = new PerformanceCounter("LogicalDisk", "Avg. Disk Queue Length", DiskUnit);
                     }
 
-                    for (Remaining = 0; Remaining < 10; Remaining++)
+                    for (Samples = 0; Samples < 10; Samples++)
                     {
                         AVGDiskQueueLengthTotal += counter.NextValue();
                         Thread.Sleep(1000);
                     }
 
-                    AVGDiskQueueLength = AVGDiskQueueLengthTotal / Remaining;
+                    AVGDiskQueueLength = AVGDiskQueueLengthTotal / Samples;
 
                     if (AVGDiskQueueLength >= Critical)
                     {
