@@ -195,7 +195,7 @@ namespace check_DiskQueueLength
 
         private static void Manual()
         {
-            string Manual = "AUTHOR: Jane Sample\n\n" +
+            Console.WriteLine("AUTHOR: Jane Sample\n\n" +
                 "WEBSITE: http://www.author-site.example/\n\n" +
                 "Arguments of check_DiskQueueLength:\n\n" +
                 "    -u \"<Disk Unit>\"\n" +
@@ -211,8 +211,7 @@ namespace check_DiskQueueLength
                 "check_DiskQueueLength.exe -u _Total -w 2 -c 4 --PhysicalDisk\n\n" +
                 "check_DiskQueueLength.exe -u C: -w 2 -c 4\n\n" +
                 "check_DiskQueueLength.exe -u _Total -w 2 -c 4\n\n" +
-                "NB: If you don't know what to put as <disk unit> after -u (especially if you use the switch --PhysicalDisk), please use the Performance Monitor of your Windows server to see the correct name of disk unit.";
-            Console.WriteLine(Manual);
+                "NB: If you don't know what to put as <disk unit> after -u (especially if you use the switch --PhysicalDisk), please use the Performance Monitor of your Windows server to see the correct name of disk unit.");
         }
     }
 }
